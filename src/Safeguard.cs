@@ -28,7 +28,7 @@ namespace Torritix.Obviria.Storage
                 return new byte[] { };
             }
 
-            return Encoding.UTF8.GetBytes("******");
+            return ProtectedData.Unprotect(protectedData, entropy, DataProtectionScope.CurrentUser);
         }
     }
 }
