@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.ServiceModel;
 using System.Text;
 using Microsoft.Win32;
@@ -19,7 +20,7 @@ namespace Torritix.Obviria.Storage.Tests
 
             try
             {
-                registry.InitSecurity(System.IO.Path.GetFileName(Environment.GetCommandLineArgs()[0]), 1);
+                registry.InitSecurity(Path.GetFileName(Environment.GetCommandLineArgs()[0]), 1);
                 registry.SetValue(@"HKLM\SOFTWARE\Torritix\UpdateService\Tests\Name", "served", RegistryValueKind.String);
 
                 Assert.Equal("served", registry.GetValue(@"HKLM\SOFTWARE\Torritix\UpdateService\Tests\Name", "default"));

@@ -18,7 +18,7 @@ namespace Torritix.Obviria.Storage.Tests
 
         private readonly Registry _Registry = new Registry();
 
-        private readonly string _Folder = Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+        private readonly string _Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
         public void Dispose()
         {
@@ -34,7 +34,7 @@ namespace Torritix.Obviria.Storage.Tests
         private void InitSecurity(bool asAdmin)
         {
             // The tests run as root, so their own module makes an admin client.
-            _Registry.InitSecurity(asAdmin ? System.IO.Path.GetFileName(Environment.GetCommandLineArgs()[0]) : "NoSuchClient.exe", 1);
+            _Registry.InitSecurity(asAdmin ? Path.GetFileName(Environment.GetCommandLineArgs()[0]) : "NoSuchClient.exe", 1);
         }
 
         private static object ReadDirectly(string keyPath, string name)
@@ -44,7 +44,7 @@ namespace Torritix.Obviria.Storage.Tests
 
         private string CreateFile(string name, string content)
         {
-            var path = System.IO.Path.Combine(_Folder, name);
+            var path = Path.Combine(_Folder, name);
             File.WriteAllText(path, content);
             return path;
         }
@@ -108,7 +108,7 @@ namespace Torritix.Obviria.Storage.Tests
             InitSecurity(asAdmin: true);
             var first = CreateFile("first.xml", "first");
             var second = CreateFile("second.xml", "second");
-            var catalogs = new[] { first, second, System.IO.Path.Combine(_Folder, "missing.xml") };
+            var catalogs = new[] { first, second, Path.Combine(_Folder, "missing.xml") };
 
             // The skipped AppPath entry comes first, so the values must stay aligned with their paths.
             _Registry.SetValues(
@@ -130,7 +130,7 @@ namespace Torritix.Obviria.Storage.Tests
         {
             var file = CreateFile("catalog.xml", "catalog");
 
-            var hashes = Registry.CalculateHash(new[] { "file://server/share/catalog.xml", file, System.IO.Path.Combine(_Folder, ".", "catalog.xml") });
+            var hashes = Registry.CalculateHash(new[] { "file://server/share/catalog.xml", file, Path.Combine(_Folder, ".", "catalog.xml") });
 
             Assert.Equal(new Dictionary<string, string> { { file, Hash(file) } }, hashes);
             Assert.Empty(Registry.CalculateHash(new[] { file, "catalog.xml" }));
