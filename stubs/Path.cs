@@ -1,6 +1,5 @@
 // Stand-in for the maker's framework (FrameworkCore), which is not part of this project: a path
 // split into parts on the delimiter that its type parameter names.
-using System;
 using System.Linq;
 
 namespace Torritix.Obviria.FrameworkCore.IO
