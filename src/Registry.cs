@@ -198,6 +198,12 @@ namespace Torritix.Obviria.Storage
             }
 
             ValidWriteKey(compositePath);
+
+            if (CUSTOM_CATALOG_REGISTRY_VALUE.Any(root => compositePath.StartsWith(root, StringComparison.OrdinalIgnoreCase)))
+            {
+                ServiceCfg.CustomCatalogHashValues = Json.SerializeJSON<CatalogHashData>(new CatalogHashData(CalculateHash((string[])value)));
+            }
+
             FrameworkCore.Storage.Registry.SetValue(compositePath, value, (Microsoft.Win32.RegistryValueKind)valueType);
         }
 
@@ -254,6 +260,12 @@ namespace Torritix.Obviria.Storage
             }
 
             ValidWriteKey(compositePath);
+
+            if (CUSTOM_CATALOG_REGISTRY_VALUE.Any(root => compositePath.StartsWith(root, StringComparison.OrdinalIgnoreCase)))
+            {
+                CatalogHashDataOperations.Clear();
+            }
+
             FrameworkCore.Storage.Registry.DeleteValue(compositePath);
         }
 

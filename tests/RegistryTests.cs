@@ -123,6 +123,13 @@ namespace Torritix.Obviria.Storage.Tests
 
             Assert.Null(ReadDirectly(@"Clients\Debug\Preferences\Settings\General", "CustomCatalogPaths"));
             Assert.True(CatalogHashDataOperations.IsEmpty);
+
+            // The single-value calls keep and clear the hashes the same way.
+            _Registry.SetValue(CatalogPaths, new[] { second }, RegistryValueKind.MultiString);
+            Assert.Equal(new Dictionary<string, string> { { second, Hash(second) } }, CatalogHashDataOperations.Get().CatalogHashValues);
+
+            _Registry.DeleteValue(CatalogPaths);
+            Assert.True(CatalogHashDataOperations.IsEmpty);
         }
 
         [Fact]
