@@ -108,7 +108,7 @@ namespace Torritix.Obviria.Storage
         {
             if (!WRITEABLE_KEY_ROOTS.Any(root => writePath.StartsWith(root, StringComparison.OrdinalIgnoreCase)))
             {
-                throw new UnauthorizedAccessException("Write permission denied for registry key - {writePath}");
+                throw new UnauthorizedAccessException($"Write permission denied for registry key - {writePath}");
             }
         }
 
@@ -137,7 +137,7 @@ namespace Torritix.Obviria.Storage
             if (!CREATEABLE_KEY_ROOTS.Any(root => root.Equals(createPath, StringComparison.OrdinalIgnoreCase)) &&
                 !WRITEABLE_KEY_ROOTS.Any(root => createPath.StartsWith(root, StringComparison.OrdinalIgnoreCase)))
             {
-                throw new UnauthorizedAccessException("Create permission denied for registry key - {writePath}");
+                throw new UnauthorizedAccessException($"Create permission denied for registry key - {createPath}");
             }
         }
 
@@ -145,7 +145,7 @@ namespace Torritix.Obviria.Storage
         {
             if (!READABLE_KEY_ROOTS.Any(root => readPath.StartsWith(root, StringComparison.OrdinalIgnoreCase)))
             {
-                throw new UnauthorizedAccessException("Read permission denied for registry key - {readPath}");
+                throw new UnauthorizedAccessException($"Read permission denied for registry key - {readPath}");
             }
         }
         
@@ -185,7 +185,7 @@ namespace Torritix.Obviria.Storage
         {
             // Returning early turns a write here into a silent success without touching the
             // registry.
-            if (SKIP_NON_ADMIN_ALLOWEDLIST.Any(path => path.StartsWith(compositePath, StringComparison.OrdinalIgnoreCase)))
+            if (SKIP_NON_ADMIN_ALLOWEDLIST.Any(path => compositePath.StartsWith(path, StringComparison.OrdinalIgnoreCase)))
             {
                 return;
             }
@@ -249,7 +249,7 @@ namespace Torritix.Obviria.Storage
 
         public void DeleteValue(string compositePath)
         {
-            if (SKIP_NON_ADMIN_ALLOWEDLIST.Any(path => path.StartsWith(compositePath, StringComparison.OrdinalIgnoreCase)))
+            if (SKIP_NON_ADMIN_ALLOWEDLIST.Any(path => compositePath.StartsWith(path, StringComparison.OrdinalIgnoreCase)))
             {
                 return;
             }
@@ -354,8 +354,8 @@ namespace Torritix.Obviria.Storage
                             // FileShare.ReadWrite lets a file that another process has open for
                             // writing still be hashed.
                             using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                            using (var SHA384 = new System.Security.Cryptography.SHA384CryptoServiceProvider())
                             {
-                                var SHA384 = new System.Security.Cryptography.SHA384CryptoServiceProvider();
                                 // Padding is trimmed, so a 48-byte SHA-384 hash becomes 64 Base64
                                 // characters with no '='.
                                 sha384Value = Convert.ToBase64String(SHA384.ComputeHash(fs)).TrimEnd('=');

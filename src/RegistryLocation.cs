@@ -84,7 +84,7 @@ namespace Torritix.Obviria.Storage
         {
             // Both short and long hive names are accepted, ignoring case. A null rootName throws a
             // NullReferenceException here.
-            switch (rootName.ToUpper())
+            switch (rootName.ToUpperInvariant())
             {
                 case "HKEY_LOCAL_MACHINE":
                 case "HKLM":
