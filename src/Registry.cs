@@ -201,7 +201,7 @@ namespace Torritix.Obviria.Storage
 
             if (CUSTOM_CATALOG_REGISTRY_VALUE.Any(root => compositePath.StartsWith(root, StringComparison.OrdinalIgnoreCase)))
             {
-                ServiceCfg.CustomCatalogHashValues = Json.SerializeJSON<CatalogHashData>(new CatalogHashData(CalculateHash((string[])value)));
+                CatalogHashDataOperations.Reset(CalculateHash((string[])value));
             }
 
             FrameworkCore.Storage.Registry.SetValue(compositePath, value, (Microsoft.Win32.RegistryValueKind)valueType);
