@@ -38,7 +38,7 @@ namespace Torritix.Obviria.Storage
         /// Only an exactly empty string counts as empty, so a stored empty table ("{}"-style JSON)
         /// is not empty.
         /// </summary>
-        public static bool IsEmpty => (string)ServiceCfg.CustomCatalogHashValues == string.Empty;
+        public static bool IsEmpty => ServiceCfg.CustomCatalogHashValues == string.Empty;
 
         public static void Clear()
         {

@@ -120,7 +120,7 @@ namespace Torritix.Obviria.Storage
         {   
             foreach (var writePath in writePaths)
             {
-                if (NON_ADMIN_ALLOWEDLIST.Any(root => writePath.Equals(root, StringComparison.OrdinalIgnoreCase)) != true)
+                if (!NON_ADMIN_ALLOWEDLIST.Any(root => writePath.Equals(root, StringComparison.OrdinalIgnoreCase)))
                 {
                     return false;
                 }              
@@ -204,7 +204,7 @@ namespace Torritix.Obviria.Storage
                 CatalogHashDataOperations.Reset(CalculateHash((string[])value));
             }
 
-            FrameworkCore.Storage.Registry.SetValue(compositePath, value, (Microsoft.Win32.RegistryValueKind)valueType);
+            FrameworkCore.Storage.Registry.SetValue(compositePath, value, valueType);
         }
 
         public void SetValues(string[] compositePaths, object[] values, RegistryValueKind[] valueTypes)
@@ -243,7 +243,7 @@ namespace Torritix.Obviria.Storage
                 }
 
                 // Earlier entries in the batch stay written if a later one throws.
-                FrameworkCore.Storage.Registry.SetValue(compositePaths[i], values[i], (Microsoft.Win32.RegistryValueKind)valueTypes[i]);
+                FrameworkCore.Storage.Registry.SetValue(compositePaths[i], values[i], valueTypes[i]);
             }
         }
 

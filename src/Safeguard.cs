@@ -1,7 +1,6 @@
 using System;
 using System.ServiceModel;
 using System.Security.Cryptography;
-using System.Text;
 
 namespace Torritix.Obviria.Storage
 {
