@@ -199,7 +199,7 @@ namespace Torritix.Obviria.Storage
 
             ValidWriteKey(compositePath);
 
-            if (CUSTOM_CATALOG_REGISTRY_VALUE.Any(root => compositePath.StartsWith(root, StringComparison.OrdinalIgnoreCase)))
+            if (CUSTOM_CATALOG_REGISTRY_VALUE.Any(catalogPath => compositePath.StartsWith(catalogPath, StringComparison.OrdinalIgnoreCase)))
             {
                 CatalogHashDataOperations.Reset(CalculateHash((string[])value));
             }
@@ -212,7 +212,7 @@ namespace Torritix.Obviria.Storage
             // Filters by index so that paths, values and kinds stay aligned after skipped entries
             // are removed.
             var keptIndexes = Enumerable.Range(0, compositePaths.Length)
-                .Where(index => !SKIP_NON_ADMIN_ALLOWEDLIST.Any(compositePath => compositePaths[index].StartsWith(compositePath, StringComparison.OrdinalIgnoreCase)))
+                .Where(index => !SKIP_NON_ADMIN_ALLOWEDLIST.Any(path => compositePaths[index].StartsWith(path, StringComparison.OrdinalIgnoreCase)))
                 .ToArray();
 
             values = keptIndexes.Select(index => values[index]).ToArray();
@@ -234,7 +234,7 @@ namespace Torritix.Obviria.Storage
 
                 // Hashes are stored before the registry write. If that write fails, the stored
                 // hashes already reflect the new list.
-                if (CUSTOM_CATALOG_REGISTRY_VALUE.Any(root => compositePaths[i].StartsWith(root, StringComparison.OrdinalIgnoreCase)))
+                if (CUSTOM_CATALOG_REGISTRY_VALUE.Any(catalogPath => compositePaths[i].StartsWith(catalogPath, StringComparison.OrdinalIgnoreCase)))
                 {
                     // The value for a catalog path must be a string array (multi-string); any
                     // other type throws an InvalidCastException here.
@@ -261,7 +261,7 @@ namespace Torritix.Obviria.Storage
 
             ValidWriteKey(compositePath);
 
-            if (CUSTOM_CATALOG_REGISTRY_VALUE.Any(root => compositePath.StartsWith(root, StringComparison.OrdinalIgnoreCase)))
+            if (CUSTOM_CATALOG_REGISTRY_VALUE.Any(catalogPath => compositePath.StartsWith(catalogPath, StringComparison.OrdinalIgnoreCase)))
             {
                 CatalogHashDataOperations.Clear();
             }
@@ -272,7 +272,7 @@ namespace Torritix.Obviria.Storage
         public void DeleteValues(string[] compositePaths)
         {
             compositePaths = compositePaths
-                .Where(path => !SKIP_NON_ADMIN_ALLOWEDLIST.Any(compositePath => path.StartsWith(compositePath, StringComparison.OrdinalIgnoreCase)))
+                .Where(compositePath => !SKIP_NON_ADMIN_ALLOWEDLIST.Any(path => compositePath.StartsWith(path, StringComparison.OrdinalIgnoreCase)))
                 .ToArray();
 
             if (!ValidatedNamedPipeInit.IsClientHavingAdminRights() && !IsAllowedListKey(compositePaths))
@@ -287,7 +287,7 @@ namespace Torritix.Obviria.Storage
                 ValidWriteKey(compositePaths[i]);
 
                 // Deleting the catalog list empties the stored hashes, so IsEmpty becomes true.
-                if (CUSTOM_CATALOG_REGISTRY_VALUE.Any(root => compositePaths[i].StartsWith(root, StringComparison.OrdinalIgnoreCase)))
+                if (CUSTOM_CATALOG_REGISTRY_VALUE.Any(catalogPath => compositePaths[i].StartsWith(catalogPath, StringComparison.OrdinalIgnoreCase)))
                 {
                     CatalogHashDataOperations.Clear();
                 }
@@ -354,11 +354,11 @@ namespace Torritix.Obviria.Storage
                             // FileShare.ReadWrite lets a file that another process has open for
                             // writing still be hashed.
                             using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                            using (var SHA384 = new System.Security.Cryptography.SHA384CryptoServiceProvider())
+                            using (var sha384 = new SHA384CryptoServiceProvider())
                             {
                                 // Padding is trimmed, so a 48-byte SHA-384 hash becomes 64 Base64
                                 // characters with no '='.
-                                sha384Value = Convert.ToBase64String(SHA384.ComputeHash(fs)).TrimEnd('=');
+                                sha384Value = Convert.ToBase64String(sha384.ComputeHash(fs)).TrimEnd('=');
                             }
                         }
                         catch (Exception) { continue; }
