@@ -3,8 +3,6 @@ using System.Linq;
 using System.ServiceModel;
 using Microsoft.Win32;
 using Torritix.Obviria.FrameworkCore.IO;
-using Torritix.Obviria.FrameworkCore.Serialization;
-using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.ServiceShell.Core.Channels.ValidatedNamedPipe;
 using System.Collections.Generic;
 using System.IO;
@@ -238,8 +236,7 @@ namespace Torritix.Obviria.Storage
                 {
                     // The value for a catalog path must be a string array (multi-string); any
                     // other type throws an InvalidCastException here.
-                    var catalogHashValues = CalculateHash((string[])values[i]);
-                    ServiceCfg.CustomCatalogHashValues = Json.SerializeJSON<CatalogHashData>(new CatalogHashData(catalogHashValues));
+                    CatalogHashDataOperations.Reset(CalculateHash((string[])values[i]));
                 }
 
                 // Earlier entries in the batch stay written if a later one throws.
